@@ -84,7 +84,8 @@ namespace TFTPServer.Service
 			Byte[] outValue = null;
 
 			socket = new Socket(localAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-			socket.IOControl(unchecked((int)0x9800000C), inValue, outValue); // SIO_UDP_CONNRESET
+			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+				socket.IOControl(unchecked((int)0x9800000C), inValue, outValue); // SIO_UDP_CONNRESET, Windows only
 			socket.ReceiveBufferSize = 65536; // 65536
 			socket.SendBufferSize = 65536; // 65536
 			socket.ReceiveTimeout = Timeout.Infinite;
@@ -202,7 +203,7 @@ namespace TFTPServer.Service
 				}
 				DoBeginReceiveInternal(); 
 			}
-			catch (IncorrectTftpOperationException iex)
+			catch (IncorrectTftpOperation iex)
 			{
 				_log.WarnFormat("Recoverable error: Incorrect operation received: {0}.", iex);
 				Send(ErrorPacket.CreateOutgoingPacket(TFTPErrors.ILLEGAL_TFTP_OPERATION, iex.Message),remoteEp);

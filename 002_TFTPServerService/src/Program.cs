@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.ServiceProcess;
 
 using ValteMex.Logging;
-using ValteMex.Net.ApplicationImprovementProgramLibrary;
 
 namespace TFTPServer.Service
 {

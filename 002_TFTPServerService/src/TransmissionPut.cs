@@ -197,7 +197,7 @@ namespace TFTPServer.Service
 
 		public override String ToString()
 		{
-			return "Get connection with: " + PeerEndPoint;
+			return "Put connection with: " + PeerEndPoint;
 		}
 		#endregion
 
