@@ -81,7 +81,7 @@ namespace TFTPServer.Service
 		/// </summary>
 		public String ReadString()
 		{
-			Int32 nextIndexOfZero = Array.IndexOf(data, (Byte)0, currentReadingIndex);
+			Int32 nextIndexOfZero = Array.IndexOf(data, (Byte)0, currentReadingIndex, length - currentReadingIndex);
 			if (nextIndexOfZero == currentReadingIndex)
 			{
 				_log.InfoFormat("Zero-length string at offset: {0}", currentReadingIndex);

@@ -1,0 +1,10 @@
+namespace TFTPServer.Service.PacketParser
+{
+	public class IncorrectTftpPacketException : TFTPException
+	{
+		public IncorrectTftpPacketException(string message, params object[] messageParameters)
+			: base(message, messageParameters)
+		{
+		}
+	}
+}
