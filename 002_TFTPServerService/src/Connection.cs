@@ -221,7 +221,8 @@ namespace TFTPServer.Service
 			}
 			catch(Exception ex)
 			{
-				_log.DebugFormat("Caught exception processing initial packet: {0}", ex);
+				_log.WarnFormat("Caught exception processing initial packet: {0}", ex);
+				DoBeginReceiveInternal();
 			}
 		}
 

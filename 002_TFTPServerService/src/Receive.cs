@@ -154,7 +154,7 @@ namespace TFTPServer.Service
 							state  = CommunicationState.ERROR_RECEIVED;
 							mClientInfo.mCommunictionState = CommunicationState.ERROR_RECEIVED;
 							mClientInfo.mMessage = String.Format(ErrorConstants.MASK_ERROR,
-								data[1].ToString(),
+								((data[2] << 8) | data[3]).ToString(),
 								ErrorConstants.MESS_UNKNOW_ERROR);
 							
 							if (mBinWriter != null && mFileStream != null)

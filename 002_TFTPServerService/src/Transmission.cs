@@ -148,7 +148,7 @@ namespace TFTPServer.Service
 		/// <summary>
 		/// Full name of the file transferred.
 		/// </summary>
-		protected readonly String fileName;
+		protected internal readonly String fileName;
 
 		protected readonly Int32 blockSize;
 

@@ -41,7 +41,7 @@ namespace TFTPServer.Service
 						string pointAddress = PeerEndPoint.Address.ToString();
 						foreach (Transmission t in trans)
 						{
-							if (t.IsDisposed == false && t.PeerEndPoint!=null && t.PeerEndPoint.Address.ToString().Equals(pointAddress,StringComparison.InvariantCultureIgnoreCase))
+							if (t.IsDisposed == false && t.PeerEndPoint!=null && t.fileName == fileName && t.PeerEndPoint.Address.ToString().Equals(pointAddress,StringComparison.InvariantCultureIgnoreCase))
 							{
 								t.Dispose();
 								_log.Warn(string.Format("Put transmission from {0} to file {1} disposed", pointAddress, fileName));
@@ -76,8 +76,8 @@ namespace TFTPServer.Service
 
 					// trying to avoid access to the file while it's being removed in different thread
 					var exitlimit = DateTime.Now.AddSeconds(10.0d);
-					if (File.Exists(fileName) && exitlimit > DateTime.Now)
-						Thread.Sleep(0);
+					while (File.Exists(fileName) && exitlimit > DateTime.Now)
+						Thread.Sleep(100);
 				}
 
 				FileStream destinationStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);

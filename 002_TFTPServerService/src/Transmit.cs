@@ -58,13 +58,13 @@ namespace TFTPServer.Service
 			mClientInfo.mCommunictionState = CommunicationState.IN_WORK;
 			try 
 			{
-				if (data [1] == OperationConstants.OP_ACK) 
+				if (data [1] == OperationConstants.OP_ACK && data [2] == mHighPacket && data [3] == mLowPacket) 
 				{
 					if (Convert.ToInt64(mSetOptions[2]) >= mTotalSize || (mSetOptions[2] == "-1" && mTotalSize <= Convert.ToInt64(StringConstants.TRANSFER_SIZE)))
 					{
 						byte[] databytes = new byte [Convert.ToInt32 (mSetOptions[0]) + 4]; // File chunk size + header
 						byte[] data2 = null;
-						if (mTotalSize != mCopyedBytes && mTextReader.CanRead) 
+						if (!mIsDone && mTextReader.CanRead) 
 						{
 
 							// read data from file
@@ -115,16 +115,17 @@ namespace TFTPServer.Service
 							}
 							RaiseSendDataEvent(3, data2, readedBytes + 4, mRemote);
 						}
-						else if (!mIsDone) 
-						{
-							WriteResultRegistry ("File: " + mFileName + " was not transferred, transfer size is large.");
-							state  = CommunicationState.ERROR_RECEIVED;
-							mClientInfo.mCommunictionState = CommunicationState.ERROR_RECEIVED;
-							mClientInfo.mMessage = String.Format (ErrorConstants.MASK_ERROR,
-								ErrorConstants.ERROR_UNKNOWN_USER.ToString(),
-								ErrorConstants.MESS_ERROR_FILE_NOT_FOUND);
-						}						
 					} 
+					else if (!mIsDone) 
+					{
+						WriteResultRegistry ("File: " + mFileName + " was not transferred, transfer size is large.");
+						state  = CommunicationState.ERROR_RECEIVED;
+						mClientInfo.mCommunictionState = CommunicationState.ERROR_RECEIVED;
+						mClientInfo.mMessage = String.Format (ErrorConstants.MASK_ERROR,
+							ErrorConstants.ERROR_UNKNOWN_USER.ToString(),
+							ErrorConstants.MESS_ERROR_FILE_NOT_FOUND);
+						RaiseSendErrorEvent(5, ErrorConstants.ERROR_UNKNOWN_USER, mClientInfo.mMessage, mRemote);
+					}
 				} 
 				else if (data [1] == OperationConstants.OP_ERROR)
 				{

@@ -91,7 +91,16 @@ namespace TFTPServerService.Tests
 			Byte[] content = Content(200);
 			try
 			{
-				Upload("exists.bin", content, Ack(0), Request(2, "exists.bin"));
+				Byte[] other = CreateFile("other.bin", 600);
+				using (Client download = new Client())
+				{
+					download.Send(Request(1, "other.bin"));
+					download.Receive();
+					Upload("exists.bin", content, Ack(0), Request(2, "exists.bin"));
+					download.Send(Ack(1));
+					Assert.Equal(other.Skip(512), download.Receive().Skip(4));
+					download.Send(Ack(2));
+				}
 				Assert.Single(Directory.GetFiles(root, "exists*"));
 
 				TFTPSettings.RenameExistingFiles = true;
