@@ -203,7 +203,7 @@ namespace TFTPServer.Service
 				}
 				DoBeginReceiveInternal(); 
 			}
-			catch (IncorrectTftpOperation iex)
+			catch (IncorrectTftpOperationException iex)
 			{
 				_log.WarnFormat("Recoverable error: Incorrect operation received: {0}.", iex);
 				Send(ErrorPacket.CreateOutgoingPacket(TFTPErrors.ILLEGAL_TFTP_OPERATION, iex.Message),remoteEp);

@@ -44,7 +44,7 @@ namespace TFTPServerService.Tests
 		{
 			Assert.Throws<IncorrectTftpPacketException>(() => Parse(Request("a.bin\0octet")));
 			Assert.Throws<IncorrectTftpPacketException>(() => Parse(Request("a.bin\0octet\0blksize\0big\0")));
-			Assert.Throws<IncorrectTftpOperation>(() => Parse(0, 9, 0, 1));
+			Assert.Throws<IncorrectTftpOperationException>(() => Parse(0, 9, 0, 1));
 		}
 
 		[Fact]

@@ -57,7 +57,7 @@ namespace TFTPServer.Service.PacketParser
 				case OpCodes.ERROR:
 					return new ErrorPacket(packet);
 				default:
-					throw new IncorrectTftpOperation(TFTPServerStrings.TFTPServerService_Errors_UnknownOpCodeFormatString, (UInt16)opCode);
+					throw new IncorrectTftpOperationException(TFTPServerStrings.TFTPServerService_Errors_UnknownOpCodeFormatString, (UInt16)opCode);
 			}
 		}
 

@@ -2,21 +2,21 @@ using System;
 
 namespace TFTPServer.Service
 {
-    public class IncorrectTftpOperation : TFTPException
+    public class IncorrectTftpOperationException : TFTPException
     {
-        public IncorrectTftpOperation(
+        public IncorrectTftpOperationException(
             string message,
             params object[] messageParameters)
             : base(message, messageParameters)
         {
         }
 
-        public IncorrectTftpOperation(string message)
+        public IncorrectTftpOperationException(string message)
             : base(message)
         {
         }
 
-        public IncorrectTftpOperation(
+        public IncorrectTftpOperationException(
             Exception innerException,
             string message,
             params object[] messageParameters)
@@ -24,7 +24,7 @@ namespace TFTPServer.Service
         {
         }
 
-        public IncorrectTftpOperation(
+        public IncorrectTftpOperationException(
             Exception innerException,
             string message)
             : base(innerException, message)
