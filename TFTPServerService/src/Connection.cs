@@ -73,7 +73,7 @@ namespace TFTPServer.Service
 			pool = parentConnectionPool;
 
 			this.isMainPortReceiver = isMainPortReceiver;
-			desiredPortNumber = isMainPortReceiver ? 69 : 0;
+			desiredPortNumber = isMainPortReceiver ? NumericalConstants.TFTP_Port : 0;
 			localAddress = isMainPortReceiver ? addr : CreateAnyIPAddress(addressFamily);
 			socket = CreateSocket();
 		}
@@ -86,8 +86,8 @@ namespace TFTPServer.Service
 			socket = new Socket(localAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
 			if (Environment.OSVersion.Platform == PlatformID.Win32NT)
 				socket.IOControl(unchecked((int)0x9800000C), inValue, outValue); // SIO_UDP_CONNRESET, Windows only
-			socket.ReceiveBufferSize = 65536; // 65536
-			socket.SendBufferSize = 65536; // 65536
+			socket.ReceiveBufferSize = NumericalConstants.MaxValue; // 65536
+			socket.SendBufferSize = NumericalConstants.MaxValue; // 65536
 			socket.ReceiveTimeout = Timeout.Infinite;
 			socket.Bind(new IPEndPoint(localAddress, desiredPortNumber));
 			localEndPoint = (IPEndPoint)socket.LocalEndPoint;
@@ -321,7 +321,7 @@ namespace TFTPServer.Service
 		private IPEndPoint receivedPacketFrom, localEndPoint;
 		private Socket socket;
 		private IPAddress localAddress;
-		private Byte[] packetBuffer = new Byte[65536];
+		private Byte[] packetBuffer = new Byte[NumericalConstants.MaxValue];
 
 		/// <summary>
 		/// Logging facility for this class

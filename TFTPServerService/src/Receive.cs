@@ -107,7 +107,7 @@ namespace TFTPServer.Service
 					if (mPacketHandler == OperationConstants.OP_DATA && mLowPacket == data[3] && mHighPacket == data[2])
 					{
 						// resend ACK
-						RaiseSendACKEvent(4, mHighPacket, mLowPacket, mRemote);
+						RaiseSendACKEvent(OperationConstants.OP_ACK, mHighPacket, mLowPacket, mRemote);
 						state  = CommunicationState.IN_WORK;
 						mClientInfo.mCommunictionState = CommunicationState.IN_WORK;
 					} 
@@ -146,7 +146,7 @@ namespace TFTPServer.Service
 						}
 						
 						// Send ACK signal
-						RaiseSendACKEvent(4, mHighPacket, mLowPacket, mRemote);
+						RaiseSendACKEvent(OperationConstants.OP_ACK, mHighPacket, mLowPacket, mRemote);
 						}
 						else if (mPacketHandler == OperationConstants.OP_ERROR)
 						{

@@ -85,7 +85,7 @@ namespace TFTPServer.Service
 							// prepare packet bytes
 							data2 = new byte [newReadedBytes];
 							data2 [0] = 0x0;
-							data2 [1] = 0x3; 
+							data2 [1] = OperationConstants.OP_DATA;
 							data2 [2] = mHighPacket;
 							data2 [3] = mLowPacket;
 
@@ -113,7 +113,7 @@ namespace TFTPServer.Service
 								mTextReader.Close ();
 								mIsDone = true;
 							}
-							RaiseSendDataEvent(3, data2, readedBytes + 4, mRemote);
+							RaiseSendDataEvent(OperationConstants.OP_DATA, data2, readedBytes + 4, mRemote);
 						}
 					} 
 					else if (!mIsDone) 
@@ -124,7 +124,7 @@ namespace TFTPServer.Service
 						mClientInfo.mMessage = String.Format (ErrorConstants.MASK_ERROR,
 							ErrorConstants.ERROR_UNKNOWN_USER.ToString(),
 							ErrorConstants.MESS_ERROR_FILE_NOT_FOUND);
-						RaiseSendErrorEvent(5, ErrorConstants.ERROR_UNKNOWN_USER, mClientInfo.mMessage, mRemote);
+						RaiseSendErrorEvent(OperationConstants.OP_ERROR, ErrorConstants.ERROR_UNKNOWN_USER, mClientInfo.mMessage, mRemote);
 					}
 				} 
 				else if (data [1] == OperationConstants.OP_ERROR)
@@ -183,7 +183,7 @@ namespace TFTPServer.Service
 			{				
 				mClientInfo.mCommunictionState = CommunicationState.ERROR_RECEIVED;
 				mClientInfo.mMessage = String.Format("The source file can not be found by the specified path '{0}\\{1}'. Transferring failed.", mDir, mFileName);
-				RaiseSendErrorEvent(5, 1, mClientInfo.mMessage, mRemote);
+				RaiseSendErrorEvent(OperationConstants.OP_ERROR, ErrorConstants.ERROR_FILE_NOT_FOUND, mClientInfo.mMessage, mRemote);
 			}
 		}
 
