@@ -151,9 +151,8 @@ namespace TFTPServer.Service
 			{
 				if (_log.IsDebugEnabled)
 				{
-					const string s = "Recevied acknowledgment with wrong block number, this might be caused by " +
-										"duplication of old packets, just sending error packet and contuning normal flow";
-					_log.Debug(s);
+					_log.Debug("Recevied acknowledgment with wrong block number, this might be caused by " +
+								"duplication of old packets, just sending error packet and contuning normal flow");
 				}
 				Send(ErrorPacket.CreateOutgoingPacket(TFTPErrors.ILLEGAL_TFTP_OPERATION, TFTPServerStrings.TFTPServerService_Errors_WrongBlockNumber));
 			}

@@ -22,7 +22,7 @@ namespace TFTPServer.Service
 		public TransmissionPut(ConnectionPool owner, RequestPacket firstPacket)
 			: base(owner, firstPacket)
 		{
-			tsize = (ulong) (firstPacket.TransferSize ?? 0);
+			tsize = firstPacket.TransferSize ?? 0;
 		}
 
 		#endregion
@@ -70,7 +70,7 @@ namespace TFTPServer.Service
 							);
 
 						TFTPServer.Current.WriteInfo(this, TFTPServerStrings.TFTPServerService_Connections_RenamingFileFormatString,
-						                             (TFTPUtils.String.Trim(renamedFileName, 256)));
+						                             TFTPUtils.String.Trim(renamedFileName, 256));
 						File.Move(fileName, renamedFileName);
 					}
 

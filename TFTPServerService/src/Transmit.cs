@@ -168,7 +168,7 @@ namespace TFTPServer.Service
 		
 
 			mLogger.Info (message);
-			mWindowsEventLog.WriteEntry(message, System.Diagnostics.EventLogEntryType.Information, 1000, (short)1);
+			mWindowsEventLog.WriteEntry(message, System.Diagnostics.EventLogEntryType.Information, 1000, 1);
 		}
 
 		public void Bind()
